@@ -16,14 +16,7 @@ namespace Chestnut
             try
             {
                 // get the directory of the executable
-                string s_root = System.IO.Path.GetDirectoryName(Assembly.GetExecutingAssembly().GetName().CodeBase);
-                // CodeBase is a URI, so the directory starts with "file:\" after GetDirectoryName
-                // turns its slashes round; stripping that prefix leaves a local path, which only
-                // works for paths that start with a drive letter.
-                s_root = s_root.Substring("file:\\".Length);
-                // The URI form keeps escapes such as %20 for a space, so unescape them or the
-                // folder will not be found.
-                s_root = Uri.UnescapeDataString(s_root);
+                string s_root = System.IO.Path.GetDirectoryName(new Uri(Assembly.GetExecutingAssembly().GetName().CodeBase).LocalPath);
 
                 // create sql file, write the header
                 string s_sqlfile = System.IO.Path.Combine(s_root, "Chestnut sprite index at " + DateTime.Now.Ticks.ToString() + ".sql");

@@ -13,6 +13,7 @@ namespace Chestnut
             Console.CursorVisible = false;
             Console.WriteLine("Chestnut - application to be used with Woodpecker to generate a SQL query list for sprite locations");
 
+            StreamWriter sw_sql = null;
             try
             {
                 // get the directory of the executable
@@ -20,7 +21,7 @@ namespace Chestnut
 
                 // create sql file, write the header
                 string s_sqlfile = System.IO.Path.Combine(s_root, "Chestnut sprite index at " + DateTime.Now.Ticks.ToString() + ".sql");
-                StreamWriter sw_sql = new StreamWriter(s_sqlfile);
+                sw_sql = new StreamWriter(s_sqlfile);
                 sw_sql.WriteLine("-- This file contains SQL queries for databases of the Woodpecker Habbo Hotel emulator written by Almemex");
                 sw_sql.WriteLine("-- This file is created with Chestnut, written by Almemex as well");
                 sw_sql.WriteLine("-- Copyright 2008");
@@ -111,9 +112,13 @@ namespace Chestnut
             }
             catch (Exception e) // error, this should never happen.
             {
-                // Only the stack trace is printed, not the message; the writer is not closed on
-                // this path, so the .sql file may be left incomplete.
+                // Only the stack trace is printed, not the message; the writer is closed on this
+                // path too, so the queries written so far are kept.
                 Console.WriteLine("Unhandled error occurred, stack trace: " + e.StackTrace);
+                if (sw_sql != null)
+                {
+                    sw_sql.Close();
+                }
             }
             
             // ensure a pause at the end
